@@ -251,6 +251,9 @@ namespace fenvetec
                         case "ack":
                             heartBeatTimestamp.updateAckTimestamp();
                             Console.WriteLine("ack for: " + msg.msgid);
+                            if (this.callBack != null) {
+                                this.callBack(TormetraKeyEvent.ACK, msg, userData);
+                            }
                             break;
                         case "device":
                             heartBeatTimestamp.updateAckTimestamp();
@@ -392,7 +395,7 @@ namespace fenvetec
                         } catch (Exception ex) {
                             
                         }
-                    } catch (SocketException ex) when (ex.ErrorCode == 10060) {
+                    } catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut) {
                         // Timeout
                         if (!heartbeatCtrl.isAuto()) {
                             if (this.msger != null) {
