@@ -217,10 +217,7 @@ namespace stubs
         private void sendLog(JObject req)
         {
             int filter = (int)req["filter"];
-            List<uint[]> match;
-            lock (this.log) {
-                match = this.log.Where(e => filter == 0 || e[1] == filter).ToList();
-            }
+            List<uint[]> match = this.log.Where(e => filter == 0 || e[1] == filter).ToList();
             JArray items = new JArray(match.Skip((int)req["start"]).Take((int)req["maxLen"]).Select(
                 e => string.Format("{0:x8}{1:x2}{2:x2}{3:x2}{4:x2}{5:x8}{6:x8}", e.Cast<object>().ToArray())
             ));
@@ -282,9 +279,7 @@ namespace stubs
                             string msgid = newMsgid();
                             this.keyMsgids[msgid] = key;
                             this.keys = new JArray(new JObject { ["key"] = key.ToString() });
-                            lock (this.log) {
-                                this.log.Add(new uint[] { now, 1, (uint)key, 0, 0, 0, 0 });
-                            }
+                            this.log.Add(new uint[] { now, 1, (uint)key, 0, 0, 0, 0 });
                             this.write(new JObject {
                                 ["code"] = "key", ["msgid"] = msgid, ["content"] = new JObject { ["keys"] = this.keys },
                                 ["common"] = new JObject { ["power"] = this.power, ["rssi"] = this.rssi, ["qos"] = this.qos, ["time"] = now }
