@@ -34,9 +34,10 @@ namespace fenvetec
         }
         /// <summary>
         /// Shared counter so that each randString call seeds its Random with a different value,
-        /// even when calls run in quick succession or on several threads.
+        /// even when calls run in quick succession or on several threads. It starts at a random
+        /// value so that another or a restarted process does not repeat the same strings.
         /// </summary>
-        static Int32 seed = 0;
+        static Int32 seed = Random.Shared.Next();
         /// <summary>
         /// Returns len letters drawn only from a-z and A-Z; len of zero or less gives an empty
         /// string.

@@ -1,3 +1,5 @@
+using System;
+using System.Runtime.Loader;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -44,6 +46,16 @@ namespace fenvetec.Tests
             content.add(GPO.PinType.ExtendOutput, 3, new GPO(1, 1));
             Assert.Equal(new[] { "kl6" }, content.kls.Keys);
             Assert.Equal(new[] { "eo3" }, content.eos.Keys);
+        }
+
+        [Fact]
+        public void msgidsDifferAfterARestart()
+        {
+            // Each load context holds its own statics, as a restarted process does.
+            string path = typeof(TormetraKeyMsgBase).Assembly.Location;
+            Func<object> firstMsgid = () => new AssemblyLoadContext(null).LoadFromAssemblyPath(path)
+                .GetType("fenvetec.TormetraKeyMsgBase").GetMethod("randString").Invoke(null, new object[] { 8 });
+            Assert.NotEqual(firstMsgid(), firstMsgid());
         }
 
         [Fact]
