@@ -265,7 +265,12 @@ namespace fenvetec
                     }
                 }
             } else {
-                this.callBack?.Invoke(TormetraKeyEvent.UGLY_MSG, null, userData);
+                // A handler that throws here must not cut short the parsing of the read.
+                try {
+                    this.callBack?.Invoke(TormetraKeyEvent.UGLY_MSG, null, userData);
+                } catch (Exception ex) {
+                    Console.WriteLine(ex.ToString());
+                }
             }
         }
 

@@ -18,6 +18,7 @@ namespace fenvetec.Tests
         private DeviceStub stub;
         private TormetraKeyDevice device;
         private List<KeyValuePair<TormetraKeyEvent, object>> events = new List<KeyValuePair<TormetraKeyEvent, object>>();
+        private bool uglyMsgThrows;
 
         private void connect(int hw, Action<TormetraKeyDevice> beforeStart = null)
         {
@@ -28,6 +29,9 @@ namespace fenvetec.Tests
                 lock (this.events) {
                     this.events.Add(new KeyValuePair<TormetraKeyEvent, object>(evt, msg));
                     Monitor.PulseAll(this.events);
+                }
+                if (evt == TormetraKeyEvent.UGLY_MSG && this.uglyMsgThrows) {
+                    throw new InvalidOperationException("handler fault");
                 }
             }, null);
             beforeStart?.Invoke(this.device);
@@ -211,6 +215,8 @@ namespace fenvetec.Tests
         [Fact]
         public void badDataIsReportedAndTheLinkGoesOn()
         {
+            // A handler that throws on bad data must not upset the parsing of what follows.
+            this.uglyMsgThrows = true;
             this.connect(2);
             this.stub.command("raw x");
             this.stub.command("raw {\"code\":}");
