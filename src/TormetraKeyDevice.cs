@@ -315,7 +315,7 @@ namespace fenvetec
                             heartBeatTimestamp.reset();
                         }
                     }
-                    catch (Exception exx) {
+                    catch (Exception) {
                         this.msger = null;
                         this.connected = false;
                         throw new Exception();
@@ -330,7 +330,7 @@ namespace fenvetec
                             s.Close();
                             s = null;
                         }
-                    } catch (Exception ex) { }
+                    } catch (Exception) { }
                     Console.WriteLine("连接失败:");
                     Console.WriteLine(e.ToString());
                     // When reconnect is false, continue goes to the loop condition and the thread
@@ -382,7 +382,7 @@ namespace fenvetec
                                             // as UGLY_MSG.
                                             this.bottomHalf(packetBuff, packetLen, true);
                                         }
-                                        catch (Exception xx) {
+                                        catch (Exception) {
                                             this.bottomHalf(packetBuff, packetLen, false);
                                         }
                                     }
@@ -397,7 +397,7 @@ namespace fenvetec
                                     packetLen = 0;
                                 }                                                                                                                        
                             }
-                        } catch (Exception ex) {
+                        } catch (Exception) {
                             
                         }
                     } catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut) {
@@ -419,7 +419,7 @@ namespace fenvetec
                             if (this.msger != null) {
                                 this.msger.Close();
                             }                            
-                        } catch (Exception xxx) { }
+                        } catch (Exception) { }
                         this.msger = null;                                                
                         stateLock.ExitWriteLock();
                         this.callBack?.Invoke(TormetraKeyEvent.DISCONNECTED, null, userData);
@@ -443,7 +443,7 @@ namespace fenvetec
                                     heartbeatCtrl.getTimeout() * 1000
                                 );
                             }
-                        } catch (Exception exx) {
+                        } catch (Exception) {
 
                         } finally {
                             stateLock.ExitReadLock();
@@ -465,14 +465,14 @@ namespace fenvetec
             if (this.msger != null) {
                 try {
                     this.msger.Close();
-                } catch (Exception xx) { }
+                } catch (Exception) { }
                 this.msger = null;
             }
             stateLock.ExitReadLock();
             if (mainThread != null) {
                 try {
                     mainThread.Join();
-                } catch (Exception ex) { }
+                } catch (Exception) { }
                 mainThread = null;
             }
         }
@@ -522,7 +522,7 @@ namespace fenvetec
                     if (this.msger != null) {
                         this.msger.Close();
                     }
-                } catch (Exception xx) {
+                } catch (Exception) {
 
                 } finally {
                     stateLock.ExitReadLock();
@@ -600,7 +600,7 @@ namespace fenvetec
                     this.msger.ReceiveTimeout = period * 1000;
                 }
             }            
-            catch (Exception ex) { }
+            catch (Exception) { }
             finally {
                 stateLock.ExitReadLock();
             }            
@@ -617,7 +617,7 @@ namespace fenvetec
                     this.msger.ReceiveTimeout = 0;
                 }
             }
-            catch (Exception xx) { }
+            catch (Exception) { }
             finally {
                 stateLock.ExitReadLock();
             }            
