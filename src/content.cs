@@ -377,15 +377,15 @@ namespace fenvetec
                 byte b = (byte)c;
                 if (b >= 48 && b <= 57)
                 {
-                    value = (value << 4) | ((int)b - 48);
+                    value = (value << 4) | (b - 48);
                 }
                 else if (b >= 97 && b <= 102)
                 {
-                    value = (value << 4) | ((int)b - 97 + 10);
+                    value = (value << 4) | (b - 97 + 10);
                 }
                 else if (b >= 65 && b <= 70)
                 {
-                    value = (value << 4) | ((int)b - 65 + 10);
+                    value = (value << 4) | (b - 65 + 10);
                 }
                 else 
                 {
